@@ -1,0 +1,6 @@
+namespace Telvinia.Core;
+public sealed record ServiceActionRequest(
+  string Target,
+  string Action,
+  string InvocationId,
+  string OperationId);

@@ -1,0 +1,4 @@
+namespace Telvinia.Core;
+
+
+public sealed record CpuCounter(ulong Total, ulong Idle);
