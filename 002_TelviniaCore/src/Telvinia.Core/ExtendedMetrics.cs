@@ -85,6 +85,6 @@ public static class ExtendedMetrics
         ByteCounters? before, ByteCounters? now, double seconds) =>
         before is null || now is null || before.Scope != now.Scope || seconds <= 0 ||
         now.Read < before.Read || now.Write < before.Write
-            ? default
+            ? (null, null)
             : ((now.Read - before.Read) / seconds, (now.Write - before.Write) / seconds);
 }

@@ -1,0 +1,12 @@
+namespace RaltaRel.Launcher.Core;
+
+public enum LocalConsoleCommand
+{
+    Unknown,
+    Help,
+    SkipLogin,
+    RootLogin,
+    RestoreLogin,
+    Clear,
+    CheckUpdates
+}
