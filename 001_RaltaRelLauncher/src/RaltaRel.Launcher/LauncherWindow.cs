@@ -50,15 +50,15 @@ public sealed class LauncherWindow : Window
             updates.Orientation = Orientation.Vertical;
             DockPanel.SetDock(updates, Dock.Bottom);
             page.Children.Add(updates);
-            check.Click += (_, _) => Run("updates", runtime.CheckAsync);
-            download.Click += (_, _) => Run("updates", runtime.DownloadAsync);
+            check.Click += async (_, _) => await runtime.CheckAsync();
+            download.Click += async (_, _) => await runtime.DownloadAsync();
             restart.Click += (_, _) => { if (runtime.ScheduleRestart()) Close(); };
             runtime.Changed += () => Dispatcher.BeginInvoke(RefreshUpdates);
             RefreshUpdates();
         }
         page.Children.Add(new ScrollViewer { Content = view, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Content = page;
-        KeyDown += (_, e) => { if (e.Key == Key.F12 && !verifyUi) OpenConsole(); };
+        PreviewKeyDown += (_, e) => { if (e.Key == Key.F12 && !verifyUi) OpenConsole(); };
         Closed += async (_, _) =>
         {
             lifetime.Cancel();
@@ -77,7 +77,7 @@ public sealed class LauncherWindow : Window
             };
             return;
         }
-        if (runtime is not null) Loaded += (_, _) => Run("updates", runtime.CheckQuietlyAsync);
+        if (runtime is not null) Loaded += async (_, _) => await runtime.CheckQuietlyAsync();
         ShowSignIn();
     }
 
