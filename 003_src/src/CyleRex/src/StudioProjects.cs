@@ -37,8 +37,7 @@ public sealed partial class StudioProjects(string root)
 
     public (string slug, string deploymentName) Create(string name, StudioWorkspace workspace)
     {
-        name = name.Trim();
-        if (name.Length is < 1 or > 160) throw new InvalidDataException("Le nom du projet doit compter de 1 à 160 caractères.");
+        name = Named(name);
         var stem = new string(name.ToLowerInvariant().Normalize(NormalizationForm.FormD)
             .Where(c => char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
             .Select(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' ? c : '-').ToArray());
@@ -47,7 +46,7 @@ public sealed partial class StudioProjects(string root)
         var slug = stem;
         for (var n = 2; Directory.Exists(Path.Combine(Root, slug)); n++) slug = stem + "-" + n;
         var folder = Directory.CreateDirectory(Path.Combine(Root, slug)).FullName;
-        File.WriteAllText(Path.Combine(folder, "project.json"), JsonSerializer.Serialize(new ProjectName(name), Web));
+        WriteName(folder, name);
         File.WriteAllText(Path.Combine(folder, "workspace.json"), workspace.Serialize());
         return (slug, name);
     }
@@ -68,13 +67,7 @@ public sealed partial class StudioProjects(string root)
         return true;
     }
 
-    public void Rename(string slug, string name)
-    {
-        var folder = Folder(slug);
-        name = name.Trim();
-        if (name.Length is < 1 or > 160) throw new InvalidDataException("Le nom du projet doit compter de 1 à 160 caractères.");
-        File.WriteAllText(Path.Combine(folder, "project.json"), JsonSerializer.Serialize(new ProjectName(name), Web));
-    }
+    public void Rename(string slug, string name) => WriteName(Folder(slug), Named(name));
 
     public (string slug, string deploymentName) Duplicate(string slug, string name) => Create(name, Open(slug).workspace);
 
@@ -164,6 +157,13 @@ public sealed partial class StudioProjects(string root)
             throw new InvalidDataException("Projet introuvable.");
         return folder;
     }
+
+    private static string Named(string name) => name.Trim() is { Length: > 0 and <= 160 } trimmed
+        ? trimmed
+        : throw new InvalidDataException("Le nom du projet doit compter de 1 à 160 caractères.");
+
+    private static void WriteName(string folder, string name) =>
+        File.WriteAllText(Path.Combine(folder, "project.json"), JsonSerializer.Serialize(new ProjectName(name), Web));
 
     private static string NameOf(string folder) =>
         JsonSerializer.Deserialize<ProjectName>(File.ReadAllText(Path.Combine(folder, "project.json")), Web)?.DeploymentName
