@@ -132,11 +132,11 @@ public sealed class ZenviRixServer : HttpMessageHandler
                 return Json(new ApplicationQuote(offer.ApplicationId, offer.Name, offer.Description, offer.PriceCents, offer.Currency,
                     offer.DeviceLimit, account.DisplayName, account.Email, names[0], names.Length > 1 ? names[1] : ""));
             case "launcher-api/applications/checkout":
-                if (!Offers().Any(o => o.ApplicationId == application)) return Error(HttpStatusCode.NotFound, "application_forbidden");
+                if (Offers().FirstOrDefault(o => o.ApplicationId == application) is not { } ordered) return Error(HttpStatusCode.NotFound, "application_forbidden");
                 if (body["termsAccepted"]?.GetValue<bool>() != true) return Error(HttpStatusCode.BadRequest, "legal_terms_required");
                 if (!Paid) return Error(HttpStatusCode.PaymentRequired, "billing_required");
                 var license = new ApplicationLicense(Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)), application,
-                    Offers().First(o => o.ApplicationId == application).Name, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, "active", 2, 0, true);
+                    ordered.Name, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, "active", 2, 0, true);
                 licenses.Add(license);
                 return Json(new ApplicationOrder(license, 0, "EUR"));
             case "launcher-api/applications/deactivate":

@@ -317,10 +317,12 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.Equal(JsonValueKind.Array, (await client.AiStudioAsync(Body(new { action = "conversations" }), None)).GetProperty("conversations").ValueKind);
         async Task<AiStudioFailure> Failed(object body) => await Assert.ThrowsAsync<AiStudioFailure>(() => client.AiStudioAsync(Body(body), None));
-        Assert.Equal(("refused", 400), (await Failed(new { action = "shell" })) is var unknown ? (unknown.Kind, unknown.Status) : default);
+        var unknown = await Failed(new { action = "shell" });
+        Assert.Equal(("refused", 400), (unknown.Kind, unknown.Status));
         Assert.Equal(413, (await Failed(new { action = "file.upload", content = new string('a', LauncherClient.AiStudioRequestMax) })).Status);
         Assert.Equal("session", (await Failed(new { action = "bootstrap" })).Kind);
-        Assert.Equal(("Modèle saturé.", "server"), (await Failed(new { action = "message.send" })) is var busy ? (busy.Message, busy.Kind) : default);
+        var busy = await Failed(new { action = "message.send" });
+        Assert.Equal(("Modèle saturé.", "server"), (busy.Message, busy.Kind));
     }
 
     [Fact]
