@@ -35,9 +35,25 @@ public sealed class ZenviRixServer : HttpMessageHandler
     readonly Dictionary<string, string?> starts = new(StringComparer.Ordinal);
     readonly List<ApplicationLicense> licenses = [];
     readonly List<ApplicationDevice> devices = [];
+    readonly Dictionary<string, List<LicenseDevice>> licenseDevices = [];
+    readonly Dictionary<string, JsonObject> seats = [];
+    readonly List<JsonObject> rootQueue = [];
     readonly Dictionary<int, (JsonNode Project, string Revision)> projects = [];
     readonly List<JsonObject> conversations = [];
     readonly List<JsonObject> files = [];
+    readonly List<JsonObject> aiProjects = [];
+    readonly HashSet<int> submitted = [];
+    readonly JsonObject baseProject = new()
+    {
+        ["name"] = "Thème de base",
+        ["files"] = new JsonObject
+        {
+            ["templates/index.html"] = "<header><h1>{{ site.name }}</h1></header>\n<main><p>Bienvenue sur notre site.</p></main>",
+            ["styles/theme.css"] = "body { margin: 0; font-family: sans-serif; }\nheader { padding: 24px; background: #1d3557; color: #fff; }"
+        },
+        ["assets"] = new JsonObject()
+    };
+    bool enrolled;
     readonly object gate = new();
 
     public ZenviRixServer(StubAccount account, IReadOnlyDictionary<string, byte[]> telviniaFiles, string telviniaVersion = "1.0.0")
@@ -138,6 +154,7 @@ public sealed class ZenviRixServer : HttpMessageHandler
                 var license = new ApplicationLicense(Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)), application,
                     ordered.Name, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, "active", 2, 0, true);
                 licenses.Add(license);
+                licenseDevices[license.LicenseId] = [];
                 return Json(new ApplicationOrder(license, 0, "EUR"));
             case "launcher-api/applications/deactivate":
                 devices.RemoveAll(d => d.DeviceId == S("device"));
@@ -159,17 +176,47 @@ public sealed class ZenviRixServer : HttpMessageHandler
             case "launcher-api/admin/licenses" or "launcher-api/admin/licenses/deactivate" or "launcher-api/admin/users" or "launcher-api/admin/users/seats"
                 when !developer:
                 return Error(HttpStatusCode.Forbidden, "application_forbidden");
-            case "launcher-api/admin/licenses" or "launcher-api/admin/licenses/deactivate":
-                return Json(new AdminLicenses(licenses.Select(l => new AdminLicense(l.LicenseId, 1, null, l.ApplicationId, l.DeviceLimit,
-                    l.ExpiresAt, null, [])).ToArray()));
+            case "launcher-api/admin/licenses/deactivate":
+                if (!licenseDevices.TryGetValue(S("licenseId"), out var attached) || attached.RemoveAll(d => d.DeviceId == S("deviceId")) == 0)
+                    return Error(HttpStatusCode.NotFound, "license_not_active");
+                return AdminLicenseList();
+            case "launcher-api/admin/licenses":
+                return AdminLicenseList();
+            case "launcher-api/admin/users/seats":
+                var count = body["seats"]?.GetValue<int>() ?? 0;
+                var together = body["simultaneous"]?.GetValue<int>();
+                if (body["userId"]?.GetValue<long>() != 1) return Error(HttpStatusCode.NotFound, "application_forbidden");
+                if (!ApplicationLicenseValidation.Known(S("applicationId")) || count is < 1 or > 10 || together < 1 || together > count * 2)
+                    return Error(HttpStatusCode.BadRequest, "seats_invalid");
+                seats[S("applicationId")] = new JsonObject { ["applicationId"] = S("applicationId"), ["seats"] = count, ["simultaneous"] = together ?? count * 2 };
+                return Users();
             case "launcher-api/admin/users":
-                return Json(new { users = new[] { new { id = 1, email = account.Email, displayName = account.DisplayName, applications = account.Applications } } });
+                return Users();
+            case "launcher-root/status" or "launcher-root/replace" or "launcher-root/approve" or "launcher-root/restore" when !developer:
+                return Error(HttpStatusCode.Forbidden, "application_forbidden");
+            case "launcher-root/replace":
+                rootQueue.Add(new JsonObject { ["id"] = rootQueue.Count + 1, ["state"] = "pending", ["change"] = body.DeepClone() });
+                return RootQueue();
+            case "launcher-root/approve" or "launcher-root/restore":
+                var from = route.EndsWith("approve") ? "pending" : "applied";
+                var change = rootQueue.FirstOrDefault(c => c["state"]!.ToString() == from && (body["id"] is null || c["id"]!.ToString() == body["id"]!.ToString()));
+                if (change is null) return Error(HttpStatusCode.Conflict, "root_change_missing");
+                change["state"] = from == "pending" ? "applied" : "restored";
+                return RootQueue();
             case "launcher-root/status":
-                return developer ? Json(new { queue = Array.Empty<object>() }) : Error(HttpStatusCode.Forbidden, "application_forbidden");
+                return RootQueue();
             default:
                 return Error(route.StartsWith("launcher-root/") ? HttpStatusCode.Forbidden : HttpStatusCode.NotFound, "not_available");
         }
     }
+
+    HttpResponseMessage AdminLicenseList() => Json(new AdminLicenses(licenses.Select(l => new AdminLicense(l.LicenseId, 1, null, l.ApplicationId,
+        l.DeviceLimit, l.ExpiresAt, null, licenseDevices[l.LicenseId].ToArray())).ToArray()));
+
+    HttpResponseMessage Users() => Json(new { users = new[] { new { id = 1, email = account.Email, displayName = account.DisplayName,
+        applications = account.Applications, seats = seats.Values.Select(s => s.DeepClone()).ToArray() } } });
+
+    HttpResponseMessage RootQueue() => Json(new { queue = rootQueue.Select(c => c.DeepClone()).ToArray() });
 
     string Issue(bool developer)
     {
@@ -194,6 +241,7 @@ public sealed class ZenviRixServer : HttpMessageHandler
 
     HttpResponseMessage Studio(string action, JsonObject body)
     {
+        var files = body["project"]?["files"] as JsonObject;
         switch (action)
         {
             case "save":
@@ -202,52 +250,171 @@ public sealed class ZenviRixServer : HttpMessageHandler
                 var id = body["id"]?.GetValue<int>() is int known && projects.ContainsKey(known) ? known : projects.Count + 1;
                 var revision = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(project.ToJsonString())));
                 projects[id] = (project, revision);
+                submitted.Remove(id);
                 return Json(new { id, revision });
             case "open":
                 return projects.TryGetValue(body["id"]?.GetValue<int>() ?? 0, out var saved)
                     ? Json(new { id = body["id"]!.GetValue<int>(), revision = saved.Revision, project = saved.Project })
                     : Json(new { error = "Ce projet n’existe pas sur le serveur." }, HttpStatusCode.NotFound);
             case "catalog":
-                return Json(new { projects = projects.Select(p => new { id = p.Key, name = p.Value.Project["name"]?.ToString(), revision = p.Value.Revision }) });
+                return Json(new { projects = projects.Select(p => new { id = p.Key, name = p.Value.Project["name"]?.ToString(), revision = p.Value.Revision, submitted = submitted.Contains(p.Key) }) });
+            case "enroll":
+                enrolled = true;
+                return Json(new { enrolled, displayName = account.DisplayName });
+            case "base":
+                return Json(new { project = baseProject.DeepClone() });
+            case "check":
+                var problems = new List<string>();
+                if (files?["templates/index.html"] is null) problems.Add("Le fichier templates/index.html manque.");
+                foreach (var (path, text) in files ?? [])
+                    if (string.IsNullOrWhiteSpace(text?.ToString())) problems.Add("Le fichier " + path + " est vide.");
+                return Json(new { problems });
+            case "render":
+                if (files?["templates/index.html"]?.ToString() is not { } template)
+                    return Json(new { error = "Le projet n’a pas de templates/index.html à rendre." }, HttpStatusCode.BadRequest);
+                return Json(new
+                {
+                    html = template.Replace("{{ site.name }}", WebUtility.HtmlEncode(account.DisplayName)),
+                    css = string.Join("\n", files.Where(f => f.Key.EndsWith(".css")).Select(f => f.Value?.ToString()))
+                });
+            case "submit":
+                if (!enrolled) return Json(new { error = "Inscrivez-vous à l’atelier avant de soumettre un thème." }, HttpStatusCode.Forbidden);
+                if (body["id"]?.GetValue<int>() is not int chosen || !projects.ContainsKey(chosen))
+                    return Json(new { error = "Envoyez d’abord ce projet au serveur, puis soumettez-le." }, HttpStatusCode.NotFound);
+                submitted.Add(chosen);
+                return Json(new { id = chosen, revision = projects[chosen].Revision, submitted = true });
             default:
-                return Json(new { error = "Cette action de l’atelier n’est pas disponible sur le serveur de remplacement." }, HttpStatusCode.BadRequest);
+                return Json(new { error = "Action de l’atelier inconnue." }, HttpStatusCode.BadRequest);
         }
     }
 
     HttpResponseMessage Ai(string action, JsonObject body)
     {
-        JsonObject? Conversation() => conversations.FirstOrDefault(c => c["id"]!.ToString() == body["conversationId"]?.ToString());
+        JsonObject? Find(List<JsonObject> items, string key) => items.FirstOrDefault(i => i["id"]!.ToString() == body[key]?.ToString());
+        JsonObject Without(JsonObject item, string key) { var copy = item.DeepClone().AsObject(); copy.Remove(key); return copy; }
+        HttpResponseMessage Missing(string what) => Json(new { error = what + " introuvable." }, HttpStatusCode.NotFound);
+        HttpResponseMessage Refused(string error) => Json(new { error }, HttpStatusCode.BadRequest);
+        var conversation = Find(conversations, "conversationId");
+        var project = Find(aiProjects, "projectId");
+        var file = Find(files, "fileId");
+        var text = body["text"]?.ToString() ?? "";
+        var name = body["name"]?.ToString()?.Trim() ?? "";
+        object ProjectView(JsonObject p) => new { project = p, conversations = conversations.Where(c => c["projectId"]?.ToString() == p["id"]!.ToString()).Select(c => Without(c, "messages")) };
         switch (action)
         {
             case "bootstrap":
-                return Json(new { displayName = account.DisplayName, conversations = conversations.Count });
+                return Json(new { displayName = account.DisplayName, conversations = conversations.Count, projects = aiProjects.Count, files = files.Count });
+            case "site":
+                return Json(new { site = new { url = new Uri(LauncherClient.Origin, "site?owner=" + Uri.EscapeDataString(account.Email)).AbsoluteUri } });
             case "conversations":
-                return Json(new { conversations = conversations.Select(c => new { id = c["id"]!.ToString(), title = c["title"]!.ToString() }) });
+                return Json(new { conversations = conversations.Select(c => Without(c, "messages")) });
             case "conversation.create":
-                var created = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["title"] = body["title"]?.ToString() ?? "Nouvelle conversation", ["messages"] = new JsonArray() };
+                if (body["projectId"] is not null && project is null) return Missing("Projet");
+                var created = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["title"] = body["title"]?.ToString() ?? "Nouvelle conversation",
+                    ["favourite"] = false, ["archived"] = false, ["projectId"] = project?["id"]?.ToString(), ["pending"] = false, ["messages"] = new JsonArray() };
                 conversations.Add(created);
                 return Json(new { conversation = created });
-            case "conversation.get" or "message.poll":
-                return Conversation() is { } found ? Json(new { conversation = found, done = true }) : NotFound();
-            case "message.send":
-                if (Conversation() is not { } target) return NotFound();
-                var said = body["text"]?.ToString() ?? "";
-                var messages = target["messages"]!.AsArray();
-                messages.Add(new JsonObject { ["role"] = "user", ["text"] = said });
-                messages.Add(new JsonObject { ["role"] = "assistant", ["text"] =
-                    $"Réponse du serveur de remplacement (aucun modèle n’est exécuté ici). Message reçu ({said.Length} caractères) : {said}" });
-                return Json(new { conversation = target, done = false });
+            case "projects":
+                return Json(new { projects = aiProjects.Select(p => new { project = p, conversations = conversations.Count(c => c["projectId"]?.ToString() == p["id"]!.ToString()) }) });
+            case "project.create":
+                if (name.Length == 0) return Refused("Donnez un nom au projet.");
+                var started = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = name, ["instructions"] = body["instructions"]?.ToString() ?? "", ["archived"] = false };
+                aiProjects.Add(started);
+                return Json(ProjectView(started));
+            case "files":
+                return Json(new { files = files.Select(f => Without(f, "content")) });
             case "file.upload":
                 var content = Convert.FromBase64String(body["content"]?.ToString() ?? "");
-                var file = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = body["name"]?.ToString() ?? "fichier", ["size"] = content.Length };
-                files.Add(file);
-                return Json(new { file });
-            case "files":
-                return Json(new { files });
-            default:
-                return Json(new { error = "Cette action n’est pas disponible sur le serveur de remplacement." }, HttpStatusCode.BadRequest);
+                var uploaded = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = body["name"]?.ToString() ?? "fichier", ["size"] = content.Length,
+                    ["conversationId"] = conversation?["id"]?.ToString(), ["content"] = Convert.ToBase64String(content) };
+                files.Add(uploaded);
+                return Json(new { file = Without(uploaded, "content") });
         }
-        HttpResponseMessage NotFound() => Json(new { error = "Conversation introuvable." }, HttpStatusCode.NotFound);
+        if (action.StartsWith("file."))
+        {
+            if (file is null) return Missing("Fichier");
+            if (action == "file.delete") files.Remove(file);
+            var bytes = Convert.FromBase64String(file["content"]!.ToString());
+            return Json(action == "file.delete" ? new { deleted = true } : new { file = Without(file, "content"), preview = Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 4000)) });
+        }
+        if (action.StartsWith("project."))
+        {
+            if (project is null) return Missing("Projet");
+            switch (action)
+            {
+                case "project.update":
+                    if (body["name"] is not null && name.Length == 0) return Refused("Donnez un nom au projet.");
+                    if (name.Length > 0) project["name"] = name;
+                    if (body["instructions"] is not null) project["instructions"] = body["instructions"]!.ToString();
+                    break;
+                case "project.archive":
+                    project["archived"] = body["archived"]?.GetValue<bool>() ?? true;
+                    break;
+                case "project.delete":
+                    aiProjects.Remove(project);
+                    foreach (var c in conversations.Where(c => c["projectId"]?.ToString() == project["id"]!.ToString())) c["projectId"] = null;
+                    return Json(new { deleted = true });
+            }
+            return Json(ProjectView(project));
+        }
+        if (conversation is null) return Missing("Conversation");
+        var messages = conversation["messages"]!.AsArray();
+        var index = body["index"]?.GetValue<int>() ?? -1;
+        string? Role() => index >= 0 && index < messages.Count ? messages[index]!["role"]!.ToString() : null;
+        switch (action)
+        {
+            case "conversation.rename":
+                if (body["title"]?.ToString().Trim() is not { Length: > 0 } title) return Refused("Donnez un titre à la conversation.");
+                conversation["title"] = title;
+                break;
+            case "conversation.favourite":
+                conversation["favourite"] = body["favourite"]?.GetValue<bool>() ?? true;
+                break;
+            case "conversation.archive":
+                conversation["archived"] = body["archived"]?.GetValue<bool>() ?? true;
+                break;
+            case "conversation.move":
+                if (body["projectId"] is not null && project is null) return Missing("Projet");
+                conversation["projectId"] = project?["id"]?.ToString();
+                break;
+            case "conversation.delete":
+                conversations.Remove(conversation);
+                return Json(new { deleted = true });
+            case "conversation.export":
+                return Json(new
+                {
+                    fileName = "conversation.md",
+                    content = "# " + conversation["title"] + "\n\n" + string.Join("\n\n", messages.Select(m =>
+                        "**" + (m!["role"]!.ToString() == "user" ? "Vous" : "AI Studio Pro") + "** : " + m["text"]))
+                });
+            case "message.send":
+                if (text.Length == 0) return Refused("Le message est vide.");
+                messages.Add(new JsonObject { ["role"] = "user", ["text"] = text });
+                conversation["pending"] = true;
+                return Json(new { conversation, done = false });
+            case "message.edit":
+                if (Role() != "user" || text.Length == 0) return Refused("Seuls vos messages peuvent être modifiés.");
+                messages[index]!["text"] = text;
+                while (messages.Count > index + 1) messages.RemoveAt(messages.Count - 1);
+                conversation["pending"] = true;
+                return Json(new { conversation, done = false });
+            case "message.regenerate":
+                if (Role() != "assistant") return Refused("Seules les réponses peuvent être régénérées.");
+                while (messages.Count > index) messages.RemoveAt(messages.Count - 1);
+                conversation["pending"] = true;
+                return Json(new { conversation, done = false });
+            case "message.stop":
+                var stopped = conversation["pending"]!.GetValue<bool>();
+                conversation["pending"] = false;
+                return Json(new { conversation, done = true, stopped });
+            case "message.poll":
+                if (conversation["pending"]!.GetValue<bool>() && messages.LastOrDefault(m => m!["role"]!.ToString() == "user")?["text"]?.ToString() is { } said)
+                    messages.Add(new JsonObject { ["role"] = "assistant", ["text"] =
+                        $"Réponse du serveur de remplacement (aucun modèle n’est exécuté ici). Message reçu ({said.Length} caractères) : {said}" });
+                conversation["pending"] = false;
+                break;
+        }
+        return Json(new { conversation, done = !conversation["pending"]!.GetValue<bool>() });
     }
 
     static Dictionary<string, string> Query(string query) => query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)

@@ -79,6 +79,25 @@ public sealed class LauncherCoreTests : IDisposable
     }
 
     [Fact]
+    public async Task L1_RememberedSessionIsRestoredFromItsFile()
+    {
+        var token = Hex(32);
+        server.Answer("launcher-api/account/login", new { mfaRequired = false, accessToken = token });
+        server.Answer("launcher-api/session/remember", new { expiresAt = Now + 30 * 86400 });
+        var store = new AccountSessionStore(Path.Combine(root, "RaltaRel", "session.json"));
+        await client.SignInPasswordAsync("alice@example.com", "right", None);
+        store.Save(await client.RememberAsync(None));
+
+        using var next = new LauncherClient(server);
+        Assert.Equal("Alice Martin", (await next.RestoreAsync(store.Load()!, None)).DisplayName);
+        Assert.Equal(token, BearerOf("launcher-api/heartbeat"));
+        store.Save(store.Load()! with { ExpiresAt = Now - 1 });
+        await Assert.ThrowsAsync<InvalidDataException>(() => next.RestoreAsync(store.Load()!, None));
+        store.Clear();
+        Assert.Null(store.Load());
+    }
+
+    [Fact]
     public async Task L1_BrowserSignInChecksTheVerifier()
     {
         var token = Hex(32);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,9 +19,11 @@ public sealed class LauncherWindow : Window
     readonly LauncherClient client = new();
     readonly ModuleInstaller installer;
     readonly LocalApplications applications;
+    readonly AccountSessionStore sessions;
     readonly ConsoleAccessGate gate = ConsoleAccessGate.CreateDefault();
     readonly CancellationTokenSource lifetime = new();
     readonly string device;
+    readonly string computer = Environment.MachineName[..Math.Min(80, Environment.MachineName.Length)];
     readonly TextBlock status = new() { Margin = new Thickness(12), TextWrapping = TextWrapping.Wrap };
     readonly ContentControl view = new();
     readonly TextBlock updateStatus = new() { TextWrapping = TextWrapping.Wrap };
@@ -36,6 +39,7 @@ public sealed class LauncherWindow : Window
         var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaltaRel");
         installer = new ModuleInstaller(Path.Combine(local, "TELVINIA"), new HttpClient(ServerHttp.CreateHandler()));
         applications = new LocalApplications(Path.Combine(local, "Applications"));
+        sessions = new AccountSessionStore(Path.Combine(local, "session.json"));
         device = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(
             "RaltaRel.Launcher.Device\n" + Environment.MachineName + "\n" + Environment.UserDomainName + "\\" + Environment.UserName)));
         Title = "ZenviRix Applications";
@@ -77,8 +81,25 @@ public sealed class LauncherWindow : Window
             };
             return;
         }
-        if (runtime is not null) Loaded += async (_, _) => await runtime.CheckQuietlyAsync();
+        if (runtime is not null)
+        {
+            Loaded += async (_, _) => await runtime.CheckQuietlyAsync();
+            var quiet = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            quiet.Tick += async (_, _) => await runtime.CheckQuietlyAsync();
+            quiet.Start();
+            Closed += (_, _) => quiet.Stop();
+        }
         ShowSignIn();
+        if (sessions.Load() is { } saved)
+            Run("login", async () =>
+            {
+                try { ShowAccount(await client.RestoreAsync(saved, lifetime.Token)); }
+                catch (Exception exception) when (exception is InvalidDataException or HttpRequestException { StatusCode: not null })
+                {
+                    sessions.Clear();
+                    throw;
+                }
+            });
     }
 
     static StackPanel Row(params UIElement[] children)
@@ -98,6 +119,8 @@ public sealed class LauncherWindow : Window
         button.Click += (_, _) => click();
         return button;
     }
+
+    static string Time(long seconds) => DateTimeOffset.FromUnixTimeSeconds(seconds).ToLocalTime().ToString("g");
 
     static void Browse(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
@@ -147,15 +170,22 @@ public sealed class LauncherWindow : Window
                     return;
                 }
                 ShowAccount(await client.HeartbeatAsync(lifetime.Token));
+                await Remember();
             })),
-            Action("Se connecter avec le navigateur", () => Run("login", async () => ShowAccount(
-                await client.SignInAsync(uri => Browse(uri.AbsoluteUri), text => status.Text = text, lifetime.Token))))));
+            Action("Se connecter avec le navigateur", () => Run("login", async () =>
+            {
+                ShowAccount(await client.SignInAsync(uri => Browse(uri.AbsoluteUri), text => status.Text = text, lifetime.Token));
+                await Remember();
+            }))));
         view.Content = form;
         status.Text = "Connectez-vous à votre compte ZenviRix.";
     }
 
+    async Task Remember() => sessions.Save(await client.RememberAsync(lifetime.Token));
+
     void SignOut() => Run("logout", async () =>
     {
+        sessions.Clear();
         await client.SignOutAsync(lifetime.Token);
         ShowSignIn();
     });
@@ -165,27 +195,71 @@ public sealed class LauncherWindow : Window
     void ShowAccount(LauncherAccount account)
     {
         var list = new StackPanel();
+        var results = new StackPanel();
+        void Show(string heading, IEnumerable<UIElement> rows)
+        {
+            results.Children.Clear();
+            results.Children.Add(new TextBlock { Text = heading, FontWeight = FontWeights.Bold, Margin = new Thickness(12, 8, 12, 4) });
+            foreach (var row in rows) results.Children.Add(row);
+        }
         list.Children.Add(Row(new Label { Content = "Bonjour " + account.DisplayName }, Action("Se déconnecter", SignOut)));
+        list.Children.Add(results);
         if (account.UpdateRequired)
             list.Children.Add(Row(new Label { Content = "Une nouvelle version du launcher est requise : " + account.LatestVersion + "." }));
         if (account.Applications.Contains("telvinia")) list.Children.Add(Telvinia(account));
         if (account.Applications.Contains("theme-studio"))
-            list.Children.Add(Row(new Label { Content = "DAVE Theme Studio" }, Action("Ouvrir", () => Run("theme-studio", OpenStudio))));
+            list.Children.Add(Row(new Label { Content = "DAVE Theme Studio" }, Action("Ouvrir", () => Run("theme-studio", OpenStudio)),
+                applications.StudioVersion is null ? new Label() : Action("Supprimer", () => Run("theme-studio", async () =>
+                {
+                    applications.UninstallStudio();
+                    await Refresh();
+                }))));
         if (account.AiStudio)
             list.Children.Add(Row(new Label { Content = "AI Studio Pro" }, Action("Ouvrir", () => new AiStudioWindow(client.AiStudioAsync).Show())));
         foreach (var offer in account.ApplicationCatalog ?? [])
             if (!(account.ApplicationLicenses ?? []).Any(l => l.ApplicationId == offer.ApplicationId))
                 list.Children.Add(Row(new Label { Content = offer.Name + " · " + offer.Description },
                     Action("Obtenir la licence gratuite", () => Run("applications", () => AcquireAsync(offer.ApplicationId)))));
+        if (account.LicensingAvailable)
+            foreach (var license in account.ApplicationLicenses ?? [])
+                list.Children.Add(Row(new Label { Content = $"{license.Name} · licence {(license.Status == "active" ? "active" : license.Status == "expired" ? "expirée" : "révoquée")} · {license.DeviceCount}/{license.DeviceLimit} ordinateurs" },
+                    Action("Détails", () => Run("applications", () => LicenseDetailsAsync(license.ApplicationId, Show))),
+                    Action("Activer cet ordinateur", () => Run("applications", async () =>
+                    {
+                        await client.ActivateApplicationAsync(license.ApplicationId, device, computer, lifetime.Token);
+                        await Refresh();
+                        status.Text = "Cet ordinateur est activé pour " + license.Name + ".";
+                    })),
+                    Action("Vérifier", () => Run("applications", async () => status.Text = license.Name + " : cet ordinateur est validé jusqu’à "
+                        + Time((await client.VerifyApplicationAsync(license.ApplicationId, device, lifetime.Token)).ValidUntil) + "."))));
         foreach (var module in account.Modules ?? [])
-            list.Children.Add(Row(new Label { Content = module.Name + " · " + module.SiteName }, module.Owned
+        {
+            var row = new List<UIElement> { new Label { Content = module.Name + " · " + module.SiteName }, module.Owned
                 ? Action("Ouvrir", () => Run("modules", async () => Browse((await client.OpenStoreAsync(module, device, lifetime.Token)).Url)))
-                : Action("Acheter · " + module.PriceLabel, () => Run("checkout", () => CheckoutAsync(module)))));
+                : Action("Acheter · " + module.PriceLabel, () => Run("checkout", () => CheckoutAsync(module))) };
+            if (module.Owned && account.LicensingAvailable)
+            {
+                var key = new TextBox { Width = 260, ToolTip = "Clé de licence" };
+                row.Add(Action("Ordinateurs", () => Run("modules", () => DevicesAsync(module, Show))));
+                row.Add(key);
+                row.Add(Action("Vérifier une licence", () => Run("modules", async () =>
+                {
+                    var lease = (await client.VerifyStoreAsync(module, device, key.Text.Trim(), lifetime.Token)).License;
+                    status.Text = $"Licence de {module.Name} vérifiée : {lease.DeviceCount}/{lease.DeviceLimit} ordinateurs, valable jusqu’à {Time(lease.ValidUntil)}.";
+                })));
+            }
+            list.Children.Add(Row(row.ToArray()));
+        }
         foreach (var site in account.Sites ?? [])
             list.Children.Add(Row(new Label { Content = site.Name + " · " + site.Domain }, Action("Ouvrir le site", () => Browse(site.OpenUrl)),
                 site.CanEdit ? Action("Modifier", () => Browse(site.EditUrl)) : new Label()));
         foreach (var theme in account.EditableThemes ?? [])
             list.Children.Add(Row(new Label { Content = theme.Name + " · " + theme.SiteName }, Action("Modifier le thème", () => Browse(theme.EditUrl))));
+        if (account.CanAdminister)
+            list.Children.Add(Row(new Label { Content = "Administration" },
+                Action("Licences", () => Run("admin", () => AdminLicensesAsync(Show))),
+                Action("Comptes", () => Run("admin", () => AdminUsersAsync(client.AdminUsersAsync(lifetime.Token), Show))),
+                Action("ROOT", () => ShowRoot(account.RootAccess || account.IsOwner, Show))));
         view.Content = list;
         status.Text = "Connecté.";
     }
@@ -194,19 +268,25 @@ public sealed class LauncherWindow : Window
     {
         var row = Row(new Label { Content = "TELVINIA" });
         var bundled = runtime?.HasBundledModule == true;
-        var installed = bundled ? runtime!.ModuleVersion : installer.InstalledVersion;
+        var installed = bundled ? runtime!.ModuleVersion : applications.TelviniaRemoved ? null : installer.InstalledVersion;
         if (!bundled && account.LauncherRelease.Version != installed)
             row.Children.Add(Action(installed is null ? "Installer " + account.LauncherRelease.Version : "Mettre à jour vers " + account.LauncherRelease.Version,
                 () => Run("telvinia", async () =>
                 {
                     await installer.InstallAsync(account.LauncherRelease, p => Dispatcher.BeginInvoke(() =>
                         status.Text = $"Téléchargement de TELVINIA : {p.Received * 100 / Math.Max(1, p.Total)} %"), lifetime.Token, client.DownloadTelviniaPackageAsync);
+                    applications.ClearTelviniaRemoved();
                     ShowAccount(account);
                     status.Text = "TELVINIA " + installer.InstalledVersion + " est installé.";
                 })));
         if (installed is null) return row;
         row.Children.Add(Action("Ouvrir", () => Run("telvinia", async () =>
         {
+            if (runtime is { Updates: { AccessAllowed: false } refused })
+            {
+                status.Text = refused.Status;
+                return;
+            }
             var token = await client.AuthorizeTelviniaAsync(installed, lifetime.Token);
             Process.Start(new ProcessStartInfo(runtime?.ModuleExecutable ?? installer.Executable(installed), "raltarel-telvinia:" + token) { UseShellExecute = false });
         })));
@@ -253,10 +333,76 @@ public sealed class LauncherWindow : Window
         if (dialog.ShowDialog() != true) return;
         var billing = new BillingDetails(fields[0].Text.Trim(), fields[1].Text.Trim(), fields[2].Text.Trim(), fields[3].Text.Trim(), fields[4].Text.Trim(), fields[5].Text.Trim());
         await client.AcquireApplicationAsync(application, billing, terms.IsChecked == true, lifetime.Token);
-        var name = Environment.MachineName;
-        await client.ActivateApplicationAsync(application, device, name[..Math.Min(80, name.Length)], lifetime.Token);
+        await client.ActivateApplicationAsync(application, device, computer, lifetime.Token);
         await Refresh();
         status.Text = "Licence obtenue et cet ordinateur activé.";
+    }
+
+    async Task LicenseDetailsAsync(string application, Action<string, IEnumerable<UIElement>> show)
+    {
+        var details = await client.ApplicationLicenseAsync(application, lifetime.Token);
+        show($"{details.License.Name} · {details.Devices.Length}/{details.License.DeviceLimit} ordinateurs", details.Devices.Select(d => Row(
+            new Label { Content = d.Name + (d.DeviceId == device ? " (cet ordinateur)" : "") + " · activé le " + Time(d.ActivatedAt) + " · vu le " + Time(d.LastSeen) },
+            Action("Retirer", () => Run("applications", async () =>
+            {
+                await client.DeactivateApplicationAsync(application, d.DeviceId, lifetime.Token);
+                await LicenseDetailsAsync(application, show);
+            }))))
+            .Prepend(Row(new Label { Content = "Clé de licence" }, new TextBox { Text = details.LicenseKey, IsReadOnly = true, Width = 520 })));
+    }
+
+    async Task DevicesAsync(StoreModule module, Action<string, IEnumerable<UIElement>> show)
+    {
+        var devices = await client.DevicesAsync(module, lifetime.Token);
+        show($"{module.Name} · {devices.Length}/{module.DeviceLimit} ordinateurs", devices.Select(d => Row(
+            new Label { Content = "Ordinateur " + d.DeviceId[..12] + (d.DeviceId == device ? " (cet ordinateur)" : "") + " · activé le " + Time(d.ActivatedAt) + " · vu le " + Time(d.LastSeen) },
+            Action("Retirer", () => Run("modules", async () =>
+            {
+                await client.DeactivateAsync(module, d.DeviceId, lifetime.Token);
+                await DevicesAsync(module, show);
+            })))));
+    }
+
+    async Task AdminLicensesAsync(Action<string, IEnumerable<UIElement>> show, string? licenseId = null, string? deviceId = null)
+    {
+        var licenses = await client.AdminLicensesAsync(lifetime.Token, licenseId, deviceId);
+        show(licenses.Length + " licence(s) au registre", licenses.SelectMany(license => license.Devices.Select(d => Row(
+                new Label { Content = "Ordinateur " + d.DeviceId[..12] + " · vu le " + Time(d.LastSeen) },
+                Action("Retirer", () => Run("admin", () => AdminLicensesAsync(show, license.LicenseId, d.DeviceId)))))
+            .Prepend(Row(new Label { Content = $"{license.ModuleId} · licence {license.LicenseId[..12]} · {license.Devices.Length}/{license.DeviceLimit} ordinateurs"
+                + (license.RevokedAt is null ? "" : " · révoquée") }))));
+    }
+
+    async Task AdminUsersAsync(Task<JsonElement> request, Action<string, IEnumerable<UIElement>> show)
+    {
+        var users = (await request).GetProperty("users").EnumerateArray().ToArray();
+        show(users.Length + " compte(s)", users.Select(user =>
+        {
+            var id = user.GetProperty("id").GetInt64();
+            var application = new ComboBox { ItemsSource = new[] { "telvinia", "theme-studio" }, SelectedIndex = 0, Width = 120 };
+            var seats = new TextBox { Width = 40, Text = "1" };
+            var simultaneous = new TextBox { Width = 40 };
+            var seen = user.TryGetProperty("seats", out var list) && list.ValueKind == JsonValueKind.Array
+                ? list.EnumerateArray().Select(s => $" · {s.GetProperty("applicationId")} : {s.GetProperty("seats")} licence(s), {s.GetProperty("simultaneous")} simultané(s)")
+                : [];
+            return Row(new Label { Content = (user.TryGetProperty("email", out var email) ? email.ToString() : "Compte " + id) + string.Concat(seen) },
+                application, new Label { Content = "Licences" }, seats, new Label { Content = "Simultanés" }, simultaneous,
+                Action("Enregistrer", () => Run("admin", () => AdminUsersAsync(client.AdminUsersAsync(lifetime.Token, id, (string)application.SelectedItem,
+                    int.TryParse(seats.Text, out var count) ? count : 0, int.TryParse(simultaneous.Text, out var together) ? together : null), show))));
+        }));
+    }
+
+    void ShowRoot(bool ownerAccess, Action<string, IEnumerable<UIElement>> show)
+    {
+        var payload = new TextBox { Text = "{}", Width = 560, Height = 120, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+        var reply = new TextBox { IsReadOnly = true, Width = 560, TextWrapping = TextWrapping.Wrap };
+        UIElement Send(string text, string action) => Action(text, () => Run("root", async () =>
+        {
+            using var data = JsonDocument.Parse(payload.Text);
+            reply.Text = (await client.RootAsync(action, data.RootElement, lifetime.Token, ownerAccess)).ToString();
+        }));
+        show("ROOT", [Row(new Label { Content = "Charge JSON" }, payload),
+            Row(Send("État", "status"), Send("Approuver", "approve"), Send("Restaurer", "restore"), Send("Remplacer", "replace")), Row(reply)]);
     }
 
     async Task CheckoutAsync(StoreModule module)

@@ -8,6 +8,27 @@ public sealed record SavedLauncherSession(string Token, bool Developer, long Exp
     public bool Valid => Token is { Length: 64 } && Token.All(char.IsAsciiHexDigit) && ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() && ExpiresAt <= DateTimeOffset.UtcNow.AddDays(31).ToUnixTimeSeconds();
 }
 
+/// <summary>The remembered sign-in, kept as JSON in one file of the launcher's local folder.</summary>
+public sealed class AccountSessionStore(string path)
+{
+    public SavedLauncherSession? Load()
+    {
+        try { return JsonSerializer.Deserialize<SavedLauncherSession>(File.ReadAllText(path)); }
+        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException) { return null; }
+    }
+
+    public void Save(SavedLauncherSession session)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllText(path, JsonSerializer.Serialize(session));
+    }
+
+    public void Clear()
+    {
+        if (File.Exists(path)) File.Delete(path);
+    }
+}
+
 public sealed record AccountLoginResult(bool MfaRequired, string? Challenge, string? AccessToken, long ExpiresAt);
 
 public sealed record LauncherUpdateState(string Version, string Stage, string Status, bool AccessAllowed, bool CanCheck, bool CanDownload, bool CanRestart, int Progress, string? AvailableVersion, TransferProgress? Transfer, bool Denied = false, bool Offline = false);
@@ -55,6 +76,11 @@ public sealed class LocalApplications(string root)
         Directory.CreateDirectory(Root);
         CheckTree(Root);
         File.WriteAllText(Path.Combine(Root, "telvinia-removed"), "Shared launcher files retained; module removed by user.");
+    }
+
+    public void ClearTelviniaRemoved()
+    {
+        if (TelviniaRemoved) File.Delete(Path.Combine(Root, "telvinia-removed"));
     }
 
     public async Task InstallStudioAsync(string source, string version, CancellationToken ct)
