@@ -333,9 +333,13 @@ public sealed class ZenviRixServer : HttpMessageHandler
         if (action.StartsWith("file."))
         {
             if (file is null) return Missing("Fichier");
-            if (action == "file.delete") files.Remove(file);
+            if (action == "file.delete")
+            {
+                files.Remove(file);
+                return Json(new { deleted = true });
+            }
             var bytes = Convert.FromBase64String(file["content"]!.ToString());
-            return Json(action == "file.delete" ? new { deleted = true } : new { file = Without(file, "content"), preview = Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 4000)) });
+            return Json(new { file = Without(file, "content"), preview = Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 4000)) });
         }
         if (action.StartsWith("project."))
         {
