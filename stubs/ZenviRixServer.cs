@@ -299,7 +299,8 @@ public sealed class ZenviRixServer : HttpMessageHandler
         var file = Find(files, "fileId");
         var text = body["text"]?.ToString() ?? "";
         var name = body["name"]?.ToString()?.Trim() ?? "";
-        object ProjectView(JsonObject p) => new { project = p, conversations = conversations.Where(c => c["projectId"]?.ToString() == p["id"]!.ToString()).Select(c => Without(c, "messages")) };
+        IEnumerable<JsonObject> Inside(JsonObject p) => conversations.Where(c => c["projectId"]?.ToString() == p["id"]!.ToString());
+        object ProjectView(JsonObject p) => new { project = p, conversations = Inside(p).Select(c => Without(c, "messages")) };
         switch (action)
         {
             case "bootstrap":
@@ -315,7 +316,7 @@ public sealed class ZenviRixServer : HttpMessageHandler
                 conversations.Add(created);
                 return Json(new { conversation = created });
             case "projects":
-                return Json(new { projects = aiProjects.Select(p => new { project = p, conversations = conversations.Count(c => c["projectId"]?.ToString() == p["id"]!.ToString()) }) });
+                return Json(new { projects = aiProjects.Select(p => new { project = p, conversations = Inside(p).Count() }) });
             case "project.create":
                 if (name.Length == 0) return Refused("Donnez un nom au projet.");
                 var started = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["name"] = name, ["instructions"] = body["instructions"]?.ToString() ?? "", ["archived"] = false };
@@ -356,7 +357,7 @@ public sealed class ZenviRixServer : HttpMessageHandler
                     break;
                 case "project.delete":
                     aiProjects.Remove(project);
-                    foreach (var c in conversations.Where(c => c["projectId"]?.ToString() == project["id"]!.ToString())) c["projectId"] = null;
+                    foreach (var c in Inside(project)) c["projectId"] = null;
                     return Json(new { deleted = true });
             }
             return Json(ProjectView(project));

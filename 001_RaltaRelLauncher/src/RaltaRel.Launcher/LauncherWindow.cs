@@ -341,27 +341,29 @@ public sealed class LauncherWindow : Window
     async Task LicenseDetailsAsync(string application, Action<string, IEnumerable<UIElement>> show)
     {
         var details = await client.ApplicationLicenseAsync(application, lifetime.Token);
-        show($"{details.License.Name} · {details.Devices.Length}/{details.License.DeviceLimit} ordinateurs", details.Devices.Select(d => Row(
-            new Label { Content = d.Name + (d.DeviceId == device ? " (cet ordinateur)" : "") + " · activé le " + Time(d.ActivatedAt) + " · vu le " + Time(d.LastSeen) },
-            Action("Retirer", () => Run("applications", async () =>
+        show($"{details.License.Name} · {details.Devices.Length}/{details.License.DeviceLimit} ordinateurs", details.Devices.Select(d =>
+            Computer(d.Name, d.DeviceId, d.ActivatedAt, d.LastSeen, "applications", async () =>
             {
                 await client.DeactivateApplicationAsync(application, d.DeviceId, lifetime.Token);
                 await LicenseDetailsAsync(application, show);
-            }))))
+            }))
             .Prepend(Row(new Label { Content = "Clé de licence" }, new TextBox { Text = details.LicenseKey, IsReadOnly = true, Width = 520 })));
     }
 
     async Task DevicesAsync(StoreModule module, Action<string, IEnumerable<UIElement>> show)
     {
         var devices = await client.DevicesAsync(module, lifetime.Token);
-        show($"{module.Name} · {devices.Length}/{module.DeviceLimit} ordinateurs", devices.Select(d => Row(
-            new Label { Content = "Ordinateur " + d.DeviceId[..12] + (d.DeviceId == device ? " (cet ordinateur)" : "") + " · activé le " + Time(d.ActivatedAt) + " · vu le " + Time(d.LastSeen) },
-            Action("Retirer", () => Run("modules", async () =>
+        show($"{module.Name} · {devices.Length}/{module.DeviceLimit} ordinateurs", devices.Select(d =>
+            Computer("Ordinateur " + d.DeviceId[..12], d.DeviceId, d.ActivatedAt, d.LastSeen, "modules", async () =>
             {
                 await client.DeactivateAsync(module, d.DeviceId, lifetime.Token);
                 await DevicesAsync(module, show);
-            })))));
+            })));
     }
+
+    StackPanel Computer(string name, string deviceId, long activatedAt, long lastSeen, string action, Func<Task> remove) => Row(
+        new Label { Content = name + (deviceId == device ? " (cet ordinateur)" : "") + " · activé le " + Time(activatedAt) + " · vu le " + Time(lastSeen) },
+        Action("Retirer", () => Run(action, remove)));
 
     async Task AdminLicensesAsync(Action<string, IEnumerable<UIElement>> show, string? licenseId = null, string? deviceId = null)
     {
