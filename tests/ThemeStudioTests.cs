@@ -62,6 +62,7 @@ public sealed class ThemeStudioTests : IDisposable
         var theme = Theme();
         var zip = Path.Combine(root, "theme.zip");
         StudioProjects.Export(zip, theme);
+        StudioProjects.Export(zip, theme); // an export over an existing file replaces it
         using (var archive = ZipFile.OpenRead(zip))
             Assert.Equal([137, 80, 78, 71], new BinaryReader(archive.GetEntry("assets/logo.png")!.Open()).ReadBytes(10));
         var (zipName, fromZip) = StudioProjects.ReadImport(zip);

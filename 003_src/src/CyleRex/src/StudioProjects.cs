@@ -142,7 +142,7 @@ public sealed partial class StudioProjects(string root)
         }
         if (!file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Choisissez un fichier .zip ou .json.");
-        using var zip = ZipFile.Open(file, ZipArchiveMode.Create);
+        using var zip = new ZipArchive(File.Create(file), ZipArchiveMode.Create);
         foreach (var (path, text) in workspace.Files)
             using (var writer = new StreamWriter(zip.CreateEntry(path).Open())) writer.Write(text);
         foreach (var (path, uri) in workspace.Assets)
