@@ -6,7 +6,8 @@ using RaltaRel.Launcher.Core;
 using Telvinia.Core;
 using ZenviRix.Stub;
 
-var shell = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", CollectorScript.Value]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+using var shell = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", CollectorScript.Value]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+_ = shell.StandardError.ReadToEndAsync();
 var output = await shell.StandardOutput.ReadToEndAsync();
 await shell.WaitForExitAsync();
 var snapshot = MetricsParser.Parse(output, DateTimeOffset.Now);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -94,7 +95,7 @@ public sealed class LauncherWindow : Window
             Run("login", async () =>
             {
                 try { ShowAccount(await client.RestoreAsync(saved, lifetime.Token)); }
-                catch (Exception exception) when (exception is InvalidDataException or HttpRequestException { StatusCode: not null })
+                catch (Exception exception) when (exception is InvalidDataException or HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden })
                 {
                     sessions.Clear();
                     throw;

@@ -503,8 +503,8 @@ public sealed class LauncherClient : IDisposable
         foreach (var theme in account.EditableThemes ?? [])
         {
             string expectedEdit = "https://zenvirix.com/app-editor?site=" +
-                Uri.EscapeDataString(theme.SiteId) + "&theme=" +
-                Uri.EscapeDataString(theme.ThemeKey);
+                Uri.EscapeDataString(theme.SiteId ?? "") + "&theme=" +
+                Uri.EscapeDataString(theme.ThemeKey ?? "");
             if (theme.Name is not { Length: > 0 and <= 190 }
                 || theme.SiteName is not { Length: > 0 and <= 190 }
                 || theme.SiteId is not { Length: > 0 and <= 80 }

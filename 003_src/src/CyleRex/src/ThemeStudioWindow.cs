@@ -422,7 +422,7 @@ public sealed class ThemeStudioWindow : Window
                 await web.CoreWebView2.CapturePreviewAsync(
                     CoreWebView2CapturePreviewImageFormat.Png, file);
             File.WriteAllText(Path.Combine(output, "theme-studio-checks.json"),
-                JsonSerializer.Serialize(new { checks = count, ok = true, verify = false }));
+                JsonSerializer.Serialize(new { checks = count, ok = true, verify }));
         }
         catch (Exception errorSeen)
         {
