@@ -233,26 +233,26 @@ public sealed class ThemeStudioWindow : Window
                     var result = await server(root.GetProperty("body").Clone(), lifetime.Token);
                     Reply(requestId, result);
                 }
-                catch (Exception errorSeen) when (
-                    errorSeen is InvalidDataException or HttpRequestException
+                catch (Exception exception) when (
+                    exception is InvalidDataException or HttpRequestException
                         or OperationCanceledException)
                 {
-                    Reply(requestId, null, errorSeen is OperationCanceledException
+                    Reply(requestId, null, exception is OperationCanceledException
                         ? "La demande a expiré. Votre projet local est conservé."
-                        : errorSeen is HttpRequestException
-                            || errorSeen.Data.Contains("PublicReference")
-                            ? PublicFailure.Describe(errorSeen, "theme-studio")
-                            : errorSeen.Message);
+                        : exception is HttpRequestException
+                            || exception.Data.Contains("PublicReference")
+                            ? PublicFailure.Describe(exception, "theme-studio")
+                            : exception.Message);
                 }
                 finally { working = false; }
             }
         }
-        catch (Exception errorSeen) when (
-            errorSeen is JsonException or InvalidDataException or IOException
+        catch (Exception exception) when (
+            exception is JsonException or InvalidDataException or IOException
                 or UnauthorizedAccessException or KeyNotFoundException
                 or InvalidOperationException or FormatException)
         {
-            var message = errorSeen is InvalidDataException ? errorSeen.Message
+            var message = exception is InvalidDataException ? exception.Message
                 : "L’opération n’a pas abouti. Votre projet reste ouvert.";
             if (requestId > 0) Reply(requestId, null, message);
             else State(message);
@@ -424,10 +424,10 @@ public sealed class ThemeStudioWindow : Window
             File.WriteAllText(Path.Combine(output, "theme-studio-checks.json"),
                 JsonSerializer.Serialize(new { checks = count, ok = true, verify }));
         }
-        catch (Exception errorSeen)
+        catch (Exception exception)
         {
             File.WriteAllText(Path.Combine(output, "theme-studio-failure.txt"),
-                errorSeen.Message);
+                exception.Message);
             Application.Current.Exit += (_, args) => args.ApplicationExitCode = 1;
         }
         finally
