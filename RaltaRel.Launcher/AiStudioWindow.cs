@@ -97,7 +97,7 @@ public sealed class AiStudioWindow : Window
 
     async void Message(object? sender, CoreWebView2WebMessageReceivedEventArgs args)
     {
-        if (closed || revoked || args.Source != Page || args.WebMessageAsJson.Length > 7 * 1024 * 1024 + 4 * 1024) return;
+        if (closed || revoked || args.Source != Page || args.WebMessageAsJson.Length > LauncherClient.AiStudioRequestMax + 4 * 1024) return;
         var requestId = 0;
         try
         {
