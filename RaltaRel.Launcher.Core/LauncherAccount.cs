@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace RaltaRel.Launcher.Core;
 
 public sealed record ModuleRelease(string Version, string FileName, string Sha256, long Size, string DownloadUrl);

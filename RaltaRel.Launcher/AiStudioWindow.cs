@@ -2,11 +2,9 @@ using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using RaltaRel.Launcher;
 using RaltaRel.Launcher.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Microsoft.Win32;
 using Window = System.Windows.Window;
 
 namespace RaltaRel.Launcher;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using RaltaRel.Launcher;
 using RaltaRel.Launcher.Core;
 using RaltaRel.Launcher.Experience;
 using WpfApplication = System.Windows.Application;

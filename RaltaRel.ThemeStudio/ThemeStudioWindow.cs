@@ -1,10 +1,8 @@
 using System.ComponentModel;
-using System.Collections.Frozen;
 using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Threading;
 using RaltaRel.Launcher.Core;

@@ -1,11 +1,3 @@
-using System.Xml.Linq;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Net.Sockets;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-
 namespace Telvinia.Core;
 
 public sealed class AlertTracker

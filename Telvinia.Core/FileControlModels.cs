@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-
-
 namespace Telvinia.Core;
 
 public sealed record FileVersionCatalog(

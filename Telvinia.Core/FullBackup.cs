@@ -1,9 +1,3 @@
-using System.Formats.Tar;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace Telvinia.Core;
 
 public sealed record FullBackupSnapshot(

@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Net.Sockets;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-
 namespace Telvinia.Core;
 
 public sealed record HostLoad(double Load1, double Load5, double Load15, int Running, int Tasks, int Cpus);

@@ -1,6 +1,5 @@
 using System.Windows;
 using RaltaRel.Launcher;
-using RaltaRel.Launcher.Core;
 
 namespace Telvinia.Desktop;
 public sealed class App:Application{[STAThread]static void Main(){Velopack.VelopackApp.Build().SetAutoApplyOnStartup(false).Run();new App{ShutdownMode=ShutdownMode.OnExplicitShutdown}.Run();}
